@@ -586,9 +586,9 @@ namespace Updates_Install_Utility
                                 this.Close ();
                                 try
                                 {
-                                    // In this branch m_BackupLocation still holds its initial
-                                    // value, because the windir-based path is assigned only in the
-                                    // other branch.
+                                    // The control panel is started from the same windir-based
+                                    // folder in which the check found the update.
+                                    m_BackupLocation = TmpTestingLocation;
                                     if (File.Exists ( m_BackupLocation + this.m_ControlPanelFile ))
                                     {
                                         System.Diagnostics.Process controlPanelProc = new System.Diagnostics.Process ();
