@@ -889,6 +889,10 @@ namespace UpdatesControlPanel
 				*/
 
 			
+				// The offsets count one character per line break, as Windows' rich edit control
+				// stores them; Mono's keeps "\r\n" as two.
+				richTextBox1.Text = richTextBox1.Text.Replace("\r\n", "\n");
+
 				//scan the text for matches
 				richTextBox1.SelectionStart=0;
 				// Resets all text to black first, so a repeated call does not keep colors from
@@ -980,8 +984,13 @@ namespace UpdatesControlPanel
 								if (arrSplit[3].ToUpper()=="TRUE")
 								{
 									// Replaces the selection with the line minus its leading
-									// expression. The new text takes on the color just set.
+									// expression, and gives the new text the color just set:
+									// Mono's box would give it the color before it.
+									System.Drawing.Color color = richTextBox1.SelectionColor;
+									int start = richTextBox1.SelectionStart;
 									richTextBox1.SelectedText = newArr[intLines].Substring(arrSplit[0].Length);
+									richTextBox1.Select(start, newArr[intLines].Length - arrSplit[0].Length);
+									richTextBox1.SelectionColor = color;
 									// The offset grows by the shortened length. For example, a
 									// 17-character line that loses a 3-character prefix adds 17 +
 									// 1 - 3 = 15.

@@ -88,6 +88,9 @@ namespace Updates_Install_Utility
             // so every later rule is skipped.
             try
             {
+                // The offsets count one character per line break, as Windows' rich edit control
+                // stores them; Mono's keeps "\r\n" as two.
+                richTextBox1.Text = richTextBox1.Text.Replace("\r\n", "\n");
                 //highlight everything in black first
                 richTextBox1.SelectionStart = 0;
                 richTextBox1.SelectionLength = richTextBox1.TextLength;
@@ -172,7 +175,13 @@ namespace Updates_Install_Utility
                                     // itself minus the first text-length characters. For the line
                                     // ERR:Disk full (13 characters) and text ERR:, the line
                                     // becomes Disk full and the offset moves by 13 + 1 - 4 = 10.
+                                    // The new text gets the color just set, which Mono's box
+                                    // would not give it.
+                                    Color color = richTextBox1.SelectionColor;
+                                    int start = richTextBox1.SelectionStart;
                                     richTextBox1.SelectedText = arrRows[i].Substring(arrArguments[0].Length);
+                                    richTextBox1.Select(start, arrRows[i].Length - arrArguments[0].Length);
+                                    richTextBox1.SelectionColor = color;
                                     position += arrRows[i].Length + 1 - arrArguments[0].Length;
                                 }
                                 else
@@ -226,6 +235,8 @@ namespace Updates_Install_Utility
             // below, so an empty list matches nothing.
             try
             {                                
+                // One character per line break, as in ColorTextBoxEx.
+                richTextBox1.Text = richTextBox1.Text.Replace("\r\n", "\n");
                 //highlight everything in black first
                 richTextBox1.SelectionStart = 0;
                 richTextBox1.SelectionLength = richTextBox1.TextLength;
