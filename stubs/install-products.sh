@@ -14,11 +14,14 @@ export PRODUCTS_DIR
 for folder in "ArchestrA/Framework/Bin" "ArchestrA/Common Files" "FileRepository/Galaxy1/Bin" "FileRepository/Galaxy2/Bin"; do
     mkdir -p "$PRODUCTS_DIR/$folder"
 done
-echo '[assembly: System.Reflection.AssemblyFileVersion("3.5.0.0")] public class SampleLibrary {}' > "$PRODUCTS_DIR/SampleLibrary.cs"
-mcs -nologo -target:library -out:"$PRODUCTS_DIR/SampleLibrary.dll" "$PRODUCTS_DIR/SampleLibrary.cs"
+# A file already there, an update's perhaps, is left as it is.
+source=$(mktemp -d)
+echo '[assembly: System.Reflection.AssemblyFileVersion("3.5.0.0")] public class SampleLibrary {}' > "$source/SampleLibrary.cs"
+mcs -nologo -target:library -out:"$source/SampleLibrary.dll" "$source/SampleLibrary.cs"
 for folder in "ArchestrA/Framework/Bin" "ArchestrA/Common Files" "FileRepository/Galaxy1/Bin" "FileRepository/Galaxy2/Bin"; do
-    cp "$PRODUCTS_DIR/SampleLibrary.dll" "$PRODUCTS_DIR/$folder/"
+    cp -n "$source/SampleLibrary.dll" "$PRODUCTS_DIR/$folder/"
 done
+rm -r "$source"
 csharp -e '
 var hklm = Microsoft.Win32.Registry.LocalMachine;
 var root = Environment.GetEnvironmentVariable("PRODUCTS_DIR");

@@ -240,16 +240,14 @@ public class InstallUtilityTests
         Support.WriteManifest("None", "1.0", Guid1, "<FILE COMMAND=\"COMMAND\">echo</FILE>");
         Directory.CreateDirectory(Path.Combine(Support.BackupLocation, Guid1));
         string marker = Path.Combine(Support.TestFolder, "started.txt");
-        string controlPanel = Path.Combine(Support.BackupLocation, "Updates Control Panel.exe");
-        File.WriteAllText(controlPanel, "#!/bin/sh\necho started > \"" + marker + "\"\n");
-        Process.Start("chmod", "+x \"" + controlPanel + "\"").WaitForExit();
+        Support.FakeControlPanel(Support.BackupLocation, marker);
         frmMain form = new frmMain();
 
         var messages = Support.Answering(f => Support.Click(f, "OK"), () => Support.Call(form, "frmMain_Load", null, EventArgs.Empty));
 
         Assert.Equal(new[] { "Test Update is already installed on this system." }, messages);
         Support.WaitFor(marker);
-        Assert.True(File.Exists(marker));
+        Assert.Equal(Path.Combine(Support.BackupLocation, "Updates Control Panel.exe"), Path.GetFullPath(File.ReadAllText(marker)));
     }
 
     [Fact]
@@ -258,15 +256,14 @@ public class InstallUtilityTests
         Support.NewTestFolder();
         Support.WriteManifest("None", "1.0", Guid1, "<FILE COMMAND=\"COMMAND\">echo</FILE>");
         string marker = Path.Combine(Support.TestFolder, "started.txt");
-        File.WriteAllText(Path.Combine(Support.Package, "Updates Control Panel.exe"), "#!/bin/sh\necho \"$0\" > \"" + marker + "\"\n");
-        Process.Start("chmod", "+x \"" + Path.Combine(Support.Package, "Updates Control Panel.exe") + "\"").WaitForExit();
+        Support.FakeControlPanel(Support.Package, marker);
         frmMain form = new frmMain();
 
         Support.Answering(f => Support.Click(f, "I Accept"), () => Support.Call(form, "frmMain_Load", null, EventArgs.Empty));
         Support.Call(form, "btnViewUpdates_Click", null, EventArgs.Empty);
 
         Support.WaitFor(marker);
-        Assert.Equal(Path.Combine(Support.BackupLocation, "Updates Control Panel.exe"), File.ReadAllText(marker).Trim().Replace('\\', '/').Replace("//", "/"));
+        Assert.Equal(Path.Combine(Support.BackupLocation, "Updates Control Panel.exe"), Path.GetFullPath(File.ReadAllText(marker)));
     }
 
     [Fact]

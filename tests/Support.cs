@@ -48,7 +48,9 @@ static class Support
         TestFolder = Path.Combine(Path.GetTempPath(), "updates-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Path.Combine(TestFolder, "windir"));
         Directory.CreateDirectory(Package);
-        Environment.SetEnvironmentVariable("windir", Path.Combine(TestFolder, "windir"));
+        // The trailing slash keeps the backslash before "$IxvotoUpdates$": Mono's start of a
+        // managed exe would read "\$" as an escaped "$".
+        Environment.SetEnvironmentVariable("windir", Path.Combine(TestFolder, "windir") + "/");
         mono_runtime_set_main_args(1, new[] { Path.Combine(Package, "Updates Install Utility.exe") });
         return TestFolder;
     }
@@ -135,6 +137,21 @@ static class Support
             }
         }
         return false;
+    }
+
+    /// <summary>
+    /// A managed exe standing in for the control panel: started, it writes its own path to marker.
+    /// </summary>
+    public static void FakeControlPanel(string folder, string marker)
+    {
+        Directory.CreateDirectory(folder);
+        System.CodeDom.Compiler.CompilerParameters options = new System.CodeDom.Compiler.CompilerParameters();
+        options.GenerateExecutable = true;
+        options.OutputAssembly = Path.Combine(folder, "Updates Control Panel.exe");
+        var result = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(options,
+            "class ControlPanel { static void Main() { System.IO.File.WriteAllText(@\"" + marker + "\", System.Environment.GetCommandLineArgs()[0]); } }");
+        if (result.Errors.HasErrors)
+            throw new InvalidOperationException(result.Errors[0].ToString());
     }
 
     public static void WaitFor(string file)
