@@ -206,6 +206,21 @@ public class InstallUtilityTests
     }
 
     [Fact]
+    public void FileNotInstalledBeforeIsNeitherBackedUpNorCopied()
+    {
+        Support.NewTestFolder();
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleLibrary.dll"), Path.Combine(Support.Package, "SampleLibrary.dll"));
+        Support.WriteManifest(Server, "3.5.000", Guid1, "<FILE COMMAND=\"WAS_INSTALL\">SampleLibrary.dll</FILE>");
+
+        string log = Install(true);
+
+        Assert.False(File.Exists(Path.Combine(Framework, "SampleLibrary.dll")));
+        Assert.Contains("\nBackup Failed: Failed to make backup of file ", log);
+        Assert.Contains("\nInstall Warning: 'SampleLibrary.dll' does not exist in ", log);
+        Assert.Equal(new[] { "Details.XML" }, Directory.GetFiles(Path.Combine(Support.BackupLocation, Guid1), "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+    }
+
+    [Fact]
     public void CommandStepRunsThroughTheCommandInterpreter()
     {
         Support.NewTestFolder();

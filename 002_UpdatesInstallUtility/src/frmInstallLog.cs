@@ -7,7 +7,6 @@
  * UpdateList.xml and the control panel is copied into the backup location.
  */
 using System;
-using System.Text;
 using System.Collections;
 using System.Windows.Forms;
 
@@ -129,6 +128,8 @@ namespace Updates_Install_Utility
         {
             // Each step's own backup folder is this folder plus the step's file GUID.
             string sUpdateLocation = m_BackupLocation + m_UpdateDetail.GUID + "\\";
+            // The preview line of each step, by its index, heads its outcomes in both passes.
+            string[] arrStepText = new string[m_arrCommands.Count];
 
             AddLog ( m_Separator + "Preview of update\r\n" + m_Separator );
             for (int i = 0; i < m_arrCommands.Count; i++)
@@ -136,7 +137,8 @@ namespace Updates_Install_Utility
                 clsCommands objCommand = (clsCommands)m_arrCommands[i];
                 objCommand.SetIndex ( i );
                 objCommand.m_BackupLocation = sUpdateLocation;
-                AddLog ( GetStepText ( objCommand ) );
+                arrStepText[i] = GetStepText ( objCommand );
+                AddLog ( arrStepText[i] );
             }
 
             AddLog ( m_Separator + "Backup files\r\n" + m_Separator );
@@ -147,7 +149,7 @@ namespace Updates_Install_Utility
                 objCommand.ExecuteCommand ( true );
                 // A COMMAND step has nothing to back up.
                 if (objCommand.m_CommandType != "COMMAND")
-                    AddLog ( GetStepText ( objCommand ) + GetResultText ( "Backup", objCommand ) );
+                    AddLog ( arrStepText[objCommand.m_Index] + GetResultText ( "Backup", objCommand ) );
             }
             CommonOperation.WriteToFile ( sUpdateLocation + "Details.XML", "</Updates>\r\n", true );
 
@@ -155,7 +157,7 @@ namespace Updates_Install_Utility
             foreach (clsCommands objCommand in m_arrCommands)
             {
                 objCommand.ExecuteCommand ( false );
-                AddLog ( GetStepText ( objCommand ) + GetResultText ( "Install", objCommand ) );
+                AddLog ( arrStepText[objCommand.m_Index] + GetResultText ( "Install", objCommand ) );
             }
 
             m_UpdateDetail.InstallDate = DateTime.Now.ToString ();
