@@ -179,6 +179,26 @@ public class InstallUtilityTests
     }
 
     [Fact]
+    public void PrerequisitesAndWarningsAreColoured()
+    {
+        Support.NewTestFolder();
+        string manifest = Support.WriteManifest(Server, "3.5.000", Guid1, "<FILE COMMAND=\"INTOUCH_INSTALL\">a.dll</FILE>");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("Test prerequisites", "RED**Stop the server\r\nThen install"));
+        frmMain form = new frmMain();
+
+        Support.Answering(f => Support.Click(f, "I Accept"), () => Support.Call(form, "frmMain_Load", null, EventArgs.Empty));
+
+        RichTextBox box = Support.Get<RichTextBox>(form, "txtPreReq");
+        Assert.Equal("Stop the server", box.Lines[0]);
+        box.Select(0, box.Lines[0].Length);
+        Assert.Equal(System.Drawing.Color.Red.ToArgb(), box.SelectionColor.ToArgb());
+        box.Select(box.Text.IndexOf("Warning: InTouch"), "Warning:".Length);
+        Assert.Equal(System.Drawing.Color.Blue.ToArgb(), box.SelectionColor.ToArgb());
+        box.Select(box.Text.IndexOf("Then install"), "Then install".Length);
+        Assert.Equal(System.Drawing.Color.Black.ToArgb(), box.SelectionColor.ToArgb());
+    }
+
+    [Fact]
     public void InstallReplacesTheFileKeepsItsBackupAndRecordsTheUpdate()
     {
         Support.NewTestFolder();
