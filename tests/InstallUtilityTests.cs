@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using System.Xml;
 using Xunit;
 using clsCommands = InstallUtility::Updates_Install_Utility.clsCommands;
+using CommonOperation = InstallUtility::Updates_Install_Utility.CommonOperation;
 using frmInstallLog = InstallUtility::Updates_Install_Utility.frmInstallLog;
 using frmLicense = InstallUtility::Updates_Install_Utility.frmLicense;
 using frmMain = InstallUtility::Updates_Install_Utility.frmMain;
@@ -196,6 +197,22 @@ public class InstallUtilityTests
         Assert.Equal(System.Drawing.Color.Blue.ToArgb(), box.SelectionColor.ToArgb());
         box.Select(box.Text.IndexOf("Then install"), "Then install".Length);
         Assert.Equal(System.Drawing.Color.Black.ToArgb(), box.SelectionColor.ToArgb());
+    }
+
+    [Fact]
+    public void ALeadingCommandIsColouredOverItsOwnLengthBesideAMiddleCommand()
+    {
+        RichTextBox box = new RichTextBox();
+        box.Text = "Backup Successful: From 'a.dll' to folder 'b'";
+
+        CommonOperation.ColorTextBox("", "", "", "Backup Successful:", "to folder", ref box, false);
+
+        box.Select("Backup Successful:".Length - 1, 1);
+        Assert.Equal(System.Drawing.Color.Blue.ToArgb(), box.SelectionColor.ToArgb());
+        box.Select("Backup Successful:".Length, 1);
+        Assert.Equal(System.Drawing.Color.Black.ToArgb(), box.SelectionColor.ToArgb());
+        box.Select(box.Text.IndexOf("to folder"), "to folder".Length);
+        Assert.Equal(System.Drawing.Color.Green.ToArgb(), box.SelectionColor.ToArgb());
     }
 
     [Fact]

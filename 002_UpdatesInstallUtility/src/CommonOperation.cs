@@ -258,7 +258,8 @@ namespace Updates_Install_Utility
                 for (int i = 0; i < arrRows.Length; i++)
                 {
                     // Flags are reset per line. A line can match several categories, and strAbb
-                    // ends up holding the abbreviation from the last one checked.
+                    // ends up holding the abbreviation from the last one checked; a leading
+                    // command keeps its own in strCmdAbb.
                     bool bHighLightRed		= false;
                     bool bHighLightBlue		= false;
                     bool bHighLightGreen	= false;
@@ -268,6 +269,7 @@ namespace Updates_Install_Utility
 
 
                     string strAbb			= "";
+                    string strCmdAbb		= "";
 
 
                     //find the command and extract keyword
@@ -315,6 +317,7 @@ namespace Updates_Install_Utility
                         if (arrRows[i].ToUpper().StartsWith(strCmd.ToUpper()) && strCmd != "")
                         {
                             strAbb = strCmd;
+                            strCmdAbb = strCmd;
                             bHighLightCommand = true;
                             break;
                         }
@@ -365,13 +368,14 @@ namespace Updates_Install_Utility
                         {
                             // A leading command gets only its prefix colored blue.
                             richTextBox1.SelectionStart = position;
-                            richTextBox1.SelectionLength = strAbb.Length;
+                            richTextBox1.SelectionLength = strCmdAbb.Length;
                             richTextBox1.SelectionColor = Color.Blue;
                         }
                         if(bHighLightCommandMid)
                         {
-                            // A middle command's first occurrence is colored green; when both
-                            // command kinds match, this selection is the one left for stripping.
+                            // A middle command's first occurrence is colored green with its own
+                            // length; when both command kinds match, this selection is the one
+                            // left for stripping.
                             richTextBox1.SelectionStart = position + index;
                             richTextBox1.SelectionLength = strAbb.Length;
                             richTextBox1.SelectionColor = Color.Green;
