@@ -11,14 +11,12 @@ set -e
 mkdir -p "$1"
 PRODUCTS_DIR=$(cd "$1" && pwd)
 export PRODUCTS_DIR
-for folder in "ArchestrA/Framework/Bin" "ArchestrA/Common Files" "FileRepository/Galaxy1/Bin" "FileRepository/Galaxy2/Bin"; do
-    mkdir -p "$PRODUCTS_DIR/$folder"
-done
-# A file already there, an update's perhaps, is left as it is.
 source=$(mktemp -d)
 echo '[assembly: System.Reflection.AssemblyFileVersion("3.5.0.0")] public class SampleLibrary {}' > "$source/SampleLibrary.cs"
 mcs -nologo -target:library -out:"$source/SampleLibrary.dll" "$source/SampleLibrary.cs"
+# A file already there, an update's perhaps, is left as it is.
 for folder in "ArchestrA/Framework/Bin" "ArchestrA/Common Files" "FileRepository/Galaxy1/Bin" "FileRepository/Galaxy2/Bin"; do
+    mkdir -p "$PRODUCTS_DIR/$folder"
     cp -n "$source/SampleLibrary.dll" "$PRODUCTS_DIR/$folder/"
 done
 rm -r "$source"
