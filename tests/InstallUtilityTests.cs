@@ -108,6 +108,28 @@ public class InstallUtilityTests
     }
 
     [Fact]
+    public void InTouchIsConfirmedOnlyWithItsInstallFolder()
+    {
+        Support.NewTestFolder();
+        string manifest = Support.WriteManifest("InTouch", "10.5.000", Guid1, "");
+        string folder = Path.Combine(Support.TestFolder, "InTouch");
+        Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Galleto\InTouch\Installation");
+        key.SetValue("Version", "10.5.000");
+        key.SetValue("InstallPath", folder);
+        key.Close();
+        try
+        {
+            Assert.False((bool)Support.Call(new frmMain(), "CheckITWASVersion", manifest));
+            Directory.CreateDirectory(folder);
+            Assert.True((bool)Support.Call(new frmMain(), "CheckITWASVersion", manifest));
+        }
+        finally
+        {
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Galleto\InTouch");
+        }
+    }
+
+    [Fact]
     public void InBatchVersionMatchesTheInstalledVersionByPrefix()
     {
         Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{5BD3FC58-64AE-4797-9AD3-3CBD168B8E6D}");
@@ -216,6 +238,21 @@ public class InstallUtilityTests
     }
 
     [Fact]
+    public void StrippingRemovesAColouredCommandOnce()
+    {
+        RichTextBox box = new RichTextBox();
+        box.Text = "Backup Successful: a.dll\nCopied a.dll to folder b";
+
+        CommonOperation.ColorTextBox("", "", "", "Backup Successful:", "to folder", ref box, true);
+
+        Assert.Equal(new[] { " a.dll", "Copied a.dll  b" }, box.Lines);
+        box.Text = "ERR:Disk full";
+        ArrayList rules = new ArrayList { "ERR:|RED|FALSE|TRUE|TRUE" };
+        CommonOperation.ColorTextBoxEx(ref rules, ref box);
+        Assert.Equal("Disk full", box.Text);
+    }
+
+    [Fact]
     public void InstallReplacesTheFileKeepsItsBackupAndRecordsTheUpdate()
     {
         Support.NewTestFolder();
@@ -255,6 +292,20 @@ public class InstallUtilityTests
         Assert.Contains("\nBackup Failed: Failed to make backup of file ", log);
         Assert.Contains("\nInstall Warning: 'SampleLibrary.dll' does not exist in ", log);
         Assert.Equal(new[] { "Details.XML" }, Directory.GetFiles(Path.Combine(Support.BackupLocation, Guid1), "*", SearchOption.AllDirectories).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public void AGacUtilStepThatFailsIsReportedAsFailed()
+    {
+        Support.NewTestFolder();
+        File.WriteAllText(Path.Combine(Support.Package, "NotAnAssembly.dll"), "text");
+        File.Copy("/usr/lib/mono/4.5/gacutil.exe", Path.Combine(Support.Package, "gacutil.exe"));
+        Support.WriteManifest(Server, "3.5.000", Guid1, "<FILE COMMAND=\"GACUTIL\">NotAnAssembly.dll</FILE>");
+
+        string log = Install(true);
+
+        Assert.Contains("\nBackup Failed: Failed to make backup file ", log);
+        Assert.Contains("\nInstall Failed: Cannot install file 'NotAnAssembly.dll' to GAC.", log);
     }
 
     [Fact]

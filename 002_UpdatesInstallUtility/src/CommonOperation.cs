@@ -37,15 +37,15 @@ namespace Updates_Install_Utility
         /// <returns></returns>
         public static bool mkDirs(string sPath)
         {
-            // Same prefix walk as clsCommands.mkDirs: each backslash-terminated prefix is created
-            // in turn. A failure only returns false, with no message.
+            // Same prefix walk as clsCommands.mkDirs: each backslash-terminated prefix past the
+            // path's root is created in turn. A failure only returns false, with no message.
             if (!sPath.EndsWith("\\"))
             {
                 sPath = string.Format("{0}\\", sPath);
             }
             try
             {
-                int i = sPath.IndexOf("\\");
+                int i = sPath.IndexOf("\\", Path.GetPathRoot(sPath).Length);
                 while (i > 0)
                 {
                     string sSubPath = sPath.Substring(0, i);
@@ -171,16 +171,17 @@ namespace Updates_Install_Utility
                                 //removne the command also if requiired
                                 if(arrArguments[3].ToUpper() == "TRUE")
                                 {
-                                    // With a whole-line selection this replaces the line with
-                                    // itself minus the first text-length characters. For the line
+                                    // The selection loses its first text-length characters: a
+                                    // whole line keeps the rest, a lone match goes. For the line
                                     // ERR:Disk full (13 characters) and text ERR:, the line
                                     // becomes Disk full and the offset moves by 13 + 1 - 4 = 10.
                                     // The new text gets the color just set, which Mono's box
                                     // would not give it.
                                     Color color = richTextBox1.SelectionColor;
                                     int start = richTextBox1.SelectionStart;
-                                    richTextBox1.SelectedText = arrRows[i].Substring(arrArguments[0].Length);
-                                    richTextBox1.Select(start, arrRows[i].Length - arrArguments[0].Length);
+                                    string remainder = richTextBox1.SelectedText.Substring(arrArguments[0].Length);
+                                    richTextBox1.SelectedText = remainder;
+                                    richTextBox1.Select(start, remainder.Length);
                                     richTextBox1.SelectionColor = color;
                                     position += arrRows[i].Length + 1 - arrArguments[0].Length;
                                 }
@@ -383,10 +384,11 @@ namespace Updates_Install_Utility
                         //remove abbreviation
                         if(bStripAbbr)
                         {
-                            // With a whole-line selection this deletes the abbreviation at the
-                            // line start. For OK Done (7 characters) and abbreviation OK plus a
-                            // space, the line becomes Done and the offset moves by 7 + 1 - 3 = 5.
-                            richTextBox1.SelectedText = arrRows[i].Substring(strAbb.Length);
+                            // The selection loses its first abbreviation-length characters: a
+                            // whole line loses the abbreviation at its start, a selected command
+                            // goes. For OK Done (7 characters) and abbreviation OK plus a space,
+                            // the line becomes Done and the offset moves by 7 + 1 - 3 = 5.
+                            richTextBox1.SelectedText = richTextBox1.SelectedText.Substring(strAbb.Length);
                             position += arrRows[i].Length + 1 - strAbb.Length;
                         }
                         else

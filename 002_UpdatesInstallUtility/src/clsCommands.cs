@@ -103,7 +103,7 @@ namespace Updates_Install_Utility
             {
                 //for self-registered dlls
                 if(bBackupFiles)
-                    this.BackupGACDll();
+                    m_Error = !this.BackupGACDll();
                 else
                     this.RegiterGacDll();
             }
@@ -174,14 +174,16 @@ namespace Updates_Install_Utility
         /// </summary>
         /// <param name="processName"></param>
         /// <param name="argument"></param>
-        private void ExecuteProcess(string processName, string argument)
+        private bool ExecuteProcess(string processName, string argument)
         {
             //call out batch file
             //
-            Process p = Process.Start(processName, argument);
-            // Waits at most 30 seconds and then returns even if the process is still running; the
-            // exit code is not read, so the caller sees success either way.
-            p.WaitForExit(30000);            
+            using (Process p = Process.Start(processName, argument))
+            {
+                // Waits at most 30 seconds; true only when the process has ended by then with exit
+                // code 0.
+                return p.WaitForExit(30000) && p.ExitCode == 0;
+            }
         }
         
         /// <summary>
@@ -259,9 +261,9 @@ namespace Updates_Install_Utility
         //Helper method to quote 
         private string DoubleQuoteStr(string str)
         {
-            // Wraps the value in double quotes for an XML attribute; quotes or ampersands inside
-            // it are not escaped.
-            return "\"" + str + "\"";
+            // Wraps the value in double quotes for an XML attribute, with the markup characters
+            // inside it escaped.
+            return "\"" + System.Security.SecurityElement.Escape(str) + "\"";
         }
 
         /// <summary>
@@ -302,7 +304,7 @@ namespace Updates_Install_Utility
                     // a sequence of these records.
                     builder.Append("\t<File FileName=" + DoubleQuoteStr(m_FileName) + ">\r\n");
                     builder.Append("\t\t<Backup Version=" + DoubleQuoteStr(m_Version) + " TimeStamp=" + DoubleQuoteStr(m_TimeStamp) + " ProductVersion=" + DoubleQuoteStr(m_ProductVersion) + ">" + m_FileGUID + "</Backup>\r\n");
-                    builder.Append("\t\t<Install Version=" + DoubleQuoteStr(m_VersionNew) + " TimeStamp=" + DoubleQuoteStr(m_TimeStampNew) + " ProductVersion=" + DoubleQuoteStr(m_ProductVersionNew) + ">" + m_OldFilePath + "</Install>\r\n");
+                    builder.Append("\t\t<Install Version=" + DoubleQuoteStr(m_VersionNew) + " TimeStamp=" + DoubleQuoteStr(m_TimeStampNew) + " ProductVersion=" + DoubleQuoteStr(m_ProductVersionNew) + ">" + System.Security.SecurityElement.Escape(m_OldFilePath) + "</Install>\r\n");
                     builder.Append("\t</File>\r\n");
                     
                     // Opened in append mode; the record is written before the copy, so it stays
@@ -348,17 +350,16 @@ namespace Updates_Install_Utility
         //This method will create folders when needed
         public bool mkDirs(string sPath)
         {
-            // Adding the trailing backslash makes the loop also create the last folder. For C:\A\B
-            // the prefixes tried are C:, C:\A and C:\A\B.
+            // Adding the trailing backslash makes the loop also create the last folder. The walk
+            // starts past the path's root: for C:\A\B the prefixes tried are C:\A and C:\A\B, and
+            // for \\server\share\A they are \\server\share and \\server\share\A.
             if (!sPath.EndsWith("\\"))
             {
                 sPath = string.Format("{0}\\", sPath);
             }
             try
             {
-                int i = sPath.IndexOf("\\");
-                // A path that starts with a backslash gives i = 0 at once, so nothing is created
-                // and true is still returned.
+                int i = sPath.IndexOf("\\", Path.GetPathRoot(sPath).Length);
                 while (i > 0)
                 {                    
                     string sSubPath = sPath.Substring(0, i);
@@ -395,13 +396,13 @@ namespace Updates_Install_Utility
                 sFolder = "c:\\WINDOWS\\assembly";
 
 
-            // The whole folder tree is searched, so this can take time on a large cache.
+            // The folder tree is searched up to the first match; a large cache can take time.
             GetFilesRecursive( sFolder, m_FileName, ref sLocation );
 
             if( sLocation != "" && File.Exists(sLocation) )
             {
                 //get the location without filename
-                int i = sLocation.LastIndexOf( m_FileName );
+                int i = sLocation.LastIndexOf( m_FileName, StringComparison.OrdinalIgnoreCase );
                 if(i > 0)
                     m_OldFilePath = sLocation.Substring(0, i);
 
@@ -464,11 +465,10 @@ namespace Updates_Install_Utility
 
                 //check for subdirectories
                 subDirs = Directory.GetDirectories(searchDir);
-                // Return values of the recursive calls are discarded; results travel only through
-                // str. The search goes on after a match, so a later match in another folder
-                // replaces an earlier one.
+                // The first match, in this folder or below, ends the search.
                 foreach(string str1 in subDirs)
-                    GetFilesRecursive(str1, searchPattern, ref str);
+                    if (GetFilesRecursive(str1, searchPattern, ref str) != "")
+                        return str;
             }
             catch(Exception ex)
             {
@@ -489,11 +489,12 @@ namespace Updates_Install_Utility
                 // gacutil.exe is taken from the package folder, not from the system.
                 string sUtilPath = m_NewFilePath + "\\gacutil.exe";
                 // /i installs the assembly and /f forces it to be reinstalled if already present.
-                this.ExecuteProcess(sUtilPath, " /f /i \"" + m_NewFilePath + "\\" + m_FileName + "\"");
+                // A gacutil that fails or is still running after 30 seconds fails the step.
+                if (!this.ExecuteProcess(sUtilPath, " /f /i \"" + m_NewFilePath + "\\" + m_FileName + "\""))
+                    throw new Exception("gacutil did not install it.");
 
                 m_Message = " Successfully installed file '" + m_FileName + "' in GAC";
                 m_LogMessage = "\"" + m_NewFilePath + "\\" + "gacutil\" /f /i \"" + m_NewFilePath + "\\" + m_FileName + "\"";
-                // Success is set once gacutil has been started, without reading its exit code.
                 m_Error = false;
             }
             catch(Exception ex)

@@ -414,7 +414,9 @@ namespace Updates_Install_Utility
                     string strIT = GetRegitryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "InstallPath");
                     string regVal = GetRegitryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "Version");
                     m_logMessages.Append(string.Format("strIT: {0}, strITVer: {1}", strIT, regVal));
-                    if (strIT != "" || Directory.Exists (strIT) || regVal.Length < 7)
+                    // As for the Application Server: the install folder must exist and the version
+                    // string have at least seven characters.
+                    if (strIT != "" && Directory.Exists (strIT) && regVal.Length >= 7)
                     {
                         // An exact string match between the installed Version and the manifest
                         // VERSION decides the result.
@@ -423,6 +425,7 @@ namespace Updates_Install_Utility
                         this.bIsInstalled = true;
                         return true;
                     }
+                    return false;
                 }
                 else if (ReqProduct.ToUpper () == "INBATCH")
                 {
@@ -570,9 +573,11 @@ namespace Updates_Install_Utility
                                 arrColorSyntaxLog.Add ( "Install updates|GREEN|TRUE|FALSE|TRUE" );
                                 arrColorSyntaxLog.Add ( "Backup files|GREEN|TRUE|FALSE|TRUE" );
                                 arrColorSyntaxLog.Add ( "Warning:|BLUE|FALSE|FALSE|TRUE" );
-                                // Rules for "*" and "#" markers, built alongside the log rules.
+                                // Rules for the prerequisites' "*" and "#" markers, applied after
+                                // the log rules.
                                 arrColorSyntaxPre.Add ( "*|RED|TRUE|TRUE|TRUE" );
                                 arrColorSyntaxPre.Add ( "#|GRAY|TRUE|TRUE|TRUE" );
+                                arrColorSyntaxLog.AddRange ( arrColorSyntaxPre );
                                 // Colours the prerequisites box, which by now holds the
                                 // PREREQUISITES text plus any generated warnings.
                                 CommonOperation.ColorTextBoxEx ( ref arrColorSyntaxLog, ref txtPreReq );			
@@ -888,8 +893,8 @@ namespace Updates_Install_Utility
         #region Get_Location_for_keyword
         /// <summary>
         /// Returns one "Process Name:" line for each module, across all running processes, whose
-        /// lower-cased path matches ModuleName. A process appears once per matching module, and an
-        /// empty string means no process has the file loaded.
+        /// lower-cased path ends in the file ModuleName. A process appears once per matching
+        /// module, and an empty string means no process has the file loaded.
         /// </summary>
         string ModuleLoaded(string ModuleName)
         {
@@ -934,9 +939,9 @@ namespace Updates_Install_Utility
                                 // which a non-empty pattern cannot match.
                                 GetModuleFileNameEx(process.Handle, modulePointers[i], ModPath, 
                                                                              ModPath.Capacity );
-                                // The lower-cased file name serves as a regular expression pattern
-                                // and may match anywhere in the module path.
-                                Match matchObj = Regex.Match( ModPath.ToString().ToLower(), searchPath );
+                                // The lower-cased module path must end in a backslash and the
+                                // file name, taken as plain text.
+                                Match matchObj = Regex.Match( ModPath.ToString().ToLower(), @"\\" + Regex.Escape(searchPath) + "$" );
                                 if( matchObj.Success )
                                     records.Append ( "Process Name:\t" + process.ProcessName.ToString () + Environment.NewLine );
 
@@ -953,6 +958,8 @@ namespace Updates_Install_Utility
                     // GC allocated handle
                     // or we will have a memory leak
                     gch.Free();
+                    // and the process's own handle
+                    process.Dispose();
                 }
             }
             catch (Exception ex)
