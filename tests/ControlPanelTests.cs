@@ -103,7 +103,7 @@ public class ControlPanelTests
     }
 
     [Fact]
-    public void UpdateDetailsMarkAVersionConflictInRed()
+    public void UpdateDetailsMarkAVersionConflictAndAMissingFileInRed()
     {
         string installed;
         Form1 form = OpenFixA("9.9.9.9", out installed);
@@ -113,10 +113,16 @@ public class ControlPanelTests
         Assert.Contains("\t\tBackup location: g1", details.Lines);
         string conflict = details.Lines.Single(l => l.EndsWith("(Version conflict)"));
         Assert.StartsWith("\t\tVersion: ", conflict);
-        Assert.DoesNotContain(details.Lines, l => l.EndsWith("(Timestamp conflict)"));
+        Assert.DoesNotContain(details.Lines, l => l.EndsWith("(Timestamp conflict)") || l.EndsWith("(Product version conflict)"));
         details.Select(details.Text.IndexOf(conflict), conflict.Length);
         Assert.Equal(Color.Red.ToArgb(), details.SelectionColor.ToArgb());
         Assert.True(Support.Get<Button>(form, "btnUninstall").Enabled);
+        File.Delete(Path.Combine(installed, "a.txt"));
+        Tree(form).SelectedNode = Tree(form).Nodes[0];
+        Tree(form).SelectedNode = Tree(form).Nodes[0].Nodes[0].Nodes[0];
+        string missing = details.Lines.Single(l => l.StartsWith("\t\tCannot find the file."));
+        details.Select(details.Text.IndexOf(missing), missing.Length);
+        Assert.Equal(Color.Red.ToArgb(), details.SelectionColor.ToArgb());
         form.Close();
     }
 
@@ -136,6 +142,21 @@ public class ControlPanelTests
         list.Load(Path.Combine(Support.BackupLocation, "UpdateList.xml"));
         Assert.Equal(new[] { "{2}", "{3}" }, list.SelectNodes("/ROOT/Update/@GUID").Cast<XmlNode>().Select(n => n.Value));
         Assert.Equal(new[] { "Fix B" }, Tree(form).Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+        form.Close();
+    }
+
+    [Fact]
+    public void UninstallWithNoUpdateSelectedReportsNothing()
+    {
+        Support.NewTestFolder();
+        WriteUpdateList();
+        Form1 form = Open();
+        Tree(form).SelectedNode = null;
+
+        var messages = Support.Answering(f => Support.Click(f, "Yes") || Support.Click(f, "OK"),
+            () => Support.Call(form, "btnUninstall_Click", null, System.EventArgs.Empty));
+
+        Assert.Equal(new[] { "Are sure want to uninstall this update?" }, messages);
         form.Close();
     }
 }

@@ -406,9 +406,11 @@ namespace UpdatesControlPanel
 
 			FileInfo fInfo = new FileInfo(fileName);
 
-			version			= fVersionInfo.FileVersion;
+			// A file with no version resource has no versions; they read "", as the install
+			// utility records them.
+			version			= fVersionInfo.FileVersion ?? "";
 			timeStamp		= fInfo.LastWriteTimeUtc.ToString();
-			productVersion	= fVersionInfo.ProductVersion;
+			productVersion	= fVersionInfo.ProductVersion ?? "";
 
 
 			return true;
@@ -507,10 +509,10 @@ namespace UpdatesControlPanel
 						// A product node left with no updates is removed too.
 						if (ndParent.Nodes.Count <= 0)
 							ndParent.Remove();
+
+						MessageBox.Show(this, "Uninstall completed", "Uninstall updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
 					}
 				}
-
-				MessageBox.Show(this, "Uninstall completed", "Uninstall updates", MessageBoxButtons.OK, MessageBoxIcon.Information);
 			}
 		}
 
@@ -838,7 +840,7 @@ namespace UpdatesControlPanel
 			arrColorSyntaxLog.Add("\tBackup file details|BLUE|TRUE|FALSE|TRUE");
 			arrColorSyntaxLog.Add("\tCurrent file details|BLUE|TRUE|FALSE|TRUE");
 
-			arrColorSyntaxLog.Add("\tCannot find the file|Red|TRUE|FALSE|TRUE");
+			arrColorSyntaxLog.Add("\t\tCannot find the file|Red|TRUE|FALSE|TRUE");
 
 			// Worked example: the line "\t\t*\t\tVersion: 1.0 (Version conflict)" starts with
 			// "\t\t*". It is colored red, and the 3-character prefix is removed, leaving
@@ -983,13 +985,15 @@ namespace UpdatesControlPanel
 
 								if (arrSplit[3].ToUpper()=="TRUE")
 								{
-									// Replaces the selection with the line minus its leading
-									// expression, and gives the new text the color just set:
-									// Mono's box would give it the color before it.
+									// Replaces the selection with itself minus its leading
+									// expression (a whole line keeps the rest, a lone match goes),
+									// and gives the new text the color just set: Mono's box would
+									// give it the color before it.
 									System.Drawing.Color color = richTextBox1.SelectionColor;
 									int start = richTextBox1.SelectionStart;
-									richTextBox1.SelectedText = newArr[intLines].Substring(arrSplit[0].Length);
-									richTextBox1.Select(start, newArr[intLines].Length - arrSplit[0].Length);
+									string remainder = richTextBox1.SelectedText.Substring(arrSplit[0].Length);
+									richTextBox1.SelectedText = remainder;
+									richTextBox1.Select(start, remainder.Length);
 									richTextBox1.SelectionColor = color;
 									// The offset grows by the shortened length. For example, a
 									// 17-character line that loses a 3-character prefix adds 17 +
