@@ -146,6 +146,24 @@ public class ControlPanelTests
     }
 
     [Fact]
+    public void UninstallStopsWhereTheBackupIsMissingAndTheUserSaysNo()
+    {
+        string installed;
+        Form1 form = OpenFixA("", out installed);
+        string backup = Path.Combine(Support.BackupLocation, Guid1, "g1");
+        File.Delete(Path.Combine(backup, "a.txt"));
+
+        var messages = Support.Answering(f => Support.Click(f, f.Text == "Uninstall" ? "Yes" : "No"),
+            () => Support.Get<Button>(form, "btnUninstall").PerformClick());
+
+        Assert.Equal(new[] { "Are sure want to uninstall this update?", "Cannot find backup file 'a.txt' at '" + Support.Get<string>(form, "m_BackupLocation") + Guid1 + "\\g1' location.\r\nDo you want to continue?" }, messages);
+        Assert.Equal("new", File.ReadAllText(Path.Combine(installed, "a.txt")));
+        Assert.True(Directory.Exists(Path.Combine(Support.BackupLocation, Guid1)));
+        Assert.Equal(new[] { "Fix A", "Fix B" }, Tree(form).Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+        form.Close();
+    }
+
+    [Fact]
     public void UninstallWithNoUpdateSelectedReportsNothing()
     {
         Support.NewTestFolder();

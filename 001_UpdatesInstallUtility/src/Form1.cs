@@ -457,7 +457,7 @@ namespace UpdatesControlPanel
 
 							if (File.Exists(updateFileLocation + "\\" + FD.FileName) == false)
 							{
-								if (MessageBox.Show(null, "Cannot find backup file '" + FD.FileName + "' at '" + installLocation + "' location.\r\nDo you want to continue?","Uninstall Updates", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.No)
+								if (MessageBox.Show(null, "Cannot find backup file '" + FD.FileName + "' at '" + updateFileLocation + "' location.\r\nDo you want to continue?","Uninstall Updates", MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.No)
 									return;
 							}
 						}
