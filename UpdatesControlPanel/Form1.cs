@@ -330,12 +330,12 @@ namespace UpdatesControlPanel
 					txtDetails.Text += "\tCurrent file details (Below is information of currently installed file)\r\n";
 					
 					string version = "";
-					string producVersion = "";
+					string productVersion = "";
 					string TimeStamp = "";
 					
 					// A false result means the file is missing, so the version, product version
 					// and timestamp are not read.
-					bool bResult = GetFileDetails( fDetails.InstalledPath + "\\" + fDetails.FileName, ref version, ref producVersion, ref TimeStamp );
+					bool bResult = GetFileDetails( fDetails.InstalledPath + "\\" + fDetails.FileName, ref version, ref productVersion, ref TimeStamp );
 
 					if (bResult == false)
 					{
@@ -367,13 +367,13 @@ namespace UpdatesControlPanel
 							txtDetails.Text += "\t\tTimestamp: " + TimeStamp + "\r\n";
 						}
 
-						if (producVersion != fDetails.InstalledProductVersion)
+						if (productVersion != fDetails.InstalledProductVersion)
 						{
-							txtDetails.Text += "\t\t*\t\tProduct version: " + producVersion + " (Product version conflict)\r\n";
+							txtDetails.Text += "\t\t*\t\tProduct version: " + productVersion + " (Product version conflict)\r\n";
 						}
 						else
 						{
-							txtDetails.Text += "\t\tProduct version: " + producVersion + "\r\n";
+							txtDetails.Text += "\t\tProduct version: " + productVersion + "\r\n";
 						}
 					}
 				}

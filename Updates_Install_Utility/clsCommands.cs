@@ -105,7 +105,7 @@ namespace Updates_Install_Utility
                 if(bBackupFiles)
                     m_Error = !this.BackupGACDll();
                 else
-                    this.RegiterGacDll();
+                    this.RegisterGacDll();
             }
             else if(m_CommandType == "COMMAND" && !bBackupFiles)
             {
@@ -482,7 +482,7 @@ namespace Updates_Install_Utility
         /// <summary>
         /// This method will register the GAC dll only
         /// </summary>
-        public void RegiterGacDll()
+        public void RegisterGacDll()
         {
             try
             {

@@ -312,7 +312,7 @@ namespace Updates_Install_Utility
             try
             {
                 string regPath = "";
-                string strTempLoc = "";
+                string strShortVersion = "";
                 XmlDocument doc = new XmlDocument ();
                 // XmlDocument.Load throws on a missing or malformed file, and the catch below
                 // turns that into false.
@@ -346,33 +346,33 @@ namespace Updates_Install_Utility
                     // "3.5.000" has its last dot at index 3, so it gives length 5 and "3.5.0". An
                     // empty version gives length 1 and throws, and the catch turns that into
                     // false.
-                    strTempLoc = ReqVersion.Substring (0, ReqVersion.LastIndexOf (".") + 2);
+                    strShortVersion = ReqVersion.Substring (0, ReqVersion.LastIndexOf (".") + 2);
                     // Each short version selects one uninstall key; a version not listed leaves
                     // regPath empty.
-                    if (strTempLoc == "3.5.0")
+                    if (strShortVersion == "3.5.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{8D8B0957-BD99-4984-9340-B47D173E43E8}";
-                    else if (strTempLoc == "3.2.0")
+                    else if (strShortVersion == "3.2.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{ABF8A338-7648-4947-818A-6DAF225E3EC7}";
-                    else if (strTempLoc == "3.1.3")
+                    else if (strShortVersion == "3.1.3")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{5C04D62E-5D3D-42ED-86A7-3A4E936E08C2}";
-                    else if (strTempLoc == "3.1.2")
+                    else if (strShortVersion == "3.1.2")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{113F6116-B641-4A76-AAA1-212BA3F1E811}";
-                    else if (strTempLoc == "3.1.1")
+                    else if (strShortVersion == "3.1.1")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{EE6C7501-F33F-47AB-958E-B87ECE5FEF48}";
-                    else if (strTempLoc == "3.1.0")
+                    else if (strShortVersion == "3.1.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{7C6D9CB5-0BAA-41B6-B8AE-84201F52354C}";
-                    else if (strTempLoc == "3.0.2")
+                    else if (strShortVersion == "3.0.2")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{DDC4EEDE-7AC1-4C4C-8929-7AFB679B3030}";
-                    else if (strTempLoc == "3.0.1")
+                    else if (strShortVersion == "3.0.1")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{1F439D0C-7A8C-4342-A19C-E806EE28FBAF}";
-                    else if (strTempLoc == "3.0.0")
+                    else if (strShortVersion == "3.0.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{848AE6C3-CCAE-4AEA-8F9F-C6A861699C26}";
-                    else if (strTempLoc == "2.5.0")
+                    else if (strShortVersion == "2.5.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{9BAFA2D3-5055-4D84-8603-29E3E044E7AC}";
-                    // GetRegitryValue returns "" for a missing key or value, so an absent
+                    // GetRegistryValue returns "" for a missing key or value, so an absent
                     // uninstall entry shows up as a short regVal.
-                    string regVal = GetRegitryValue (Microsoft.Win32.Registry.LocalMachine, regPath, "DisplayVersion");
-                    string strWAS = GetRegitryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Framework", "RootPath");
+                    string regVal = GetRegistryValue (Microsoft.Win32.Registry.LocalMachine, regPath, "DisplayVersion");
+                    string strWAS = GetRegistryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Framework", "RootPath");
                     m_logMessages.Append(string.Format("strWAS: {0}, strWASVer: {1}", strWAS, regVal));
                     // Requires the root folder to exist and the installed version string to have
                     // at least seven characters, as "3.5.000" does.
@@ -388,31 +388,31 @@ namespace Updates_Install_Utility
                 else if (ReqProduct.ToUpper () == "INTOUCH")
                 {
                     // Same truncation as above; for example, "10.5.000" gives "10.5.0".
-                    strTempLoc = ReqVersion.Substring (0, ReqVersion.LastIndexOf (".") + 2);
-                    if (strTempLoc == "10.5.0")
+                    strShortVersion = ReqVersion.Substring (0, ReqVersion.LastIndexOf (".") + 2);
+                    if (strShortVersion == "10.5.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{8D8B0957-BD99-4984-9340-B47D173E43E8}";
-                    else if (strTempLoc == "10.2.0")
+                    else if (strShortVersion == "10.2.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{ABF8A338-7648-4947-818A-6DAF225E3EC7}";
-                    else if (strTempLoc == "10.1.3")
+                    else if (strShortVersion == "10.1.3")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{5C04D62E-5D3D-42ED-86A7-3A4E936E08C2}";
-                    else if (strTempLoc == "10.1.2")
+                    else if (strShortVersion == "10.1.2")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{113F6116-B641-4A76-AAA1-212BA3F1E811}";
-                    else if (strTempLoc == "10.1.0")
+                    else if (strShortVersion == "10.1.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{EE6C7501-F33F-47AB-958E-B87ECE5FEF48}";
-                    else if (strTempLoc == "10.1.0")
+                    else if (strShortVersion == "10.1.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{7C6D9CB5-0BAA-41B6-B8AE-84201F52354C}";
-                    else if (strTempLoc == "10.0.2")
+                    else if (strShortVersion == "10.0.2")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{DDC4EEDE-7AC1-4C4C-8929-7AFB679B3030}";
-                    else if (strTempLoc == "10.0.1")
+                    else if (strShortVersion == "10.0.1")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{1F439D0C-7A8C-4342-A19C-E806EE28FBAF}";
-                    else if (strTempLoc == "10.0.0")
+                    else if (strShortVersion == "10.0.0")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{848AE6C3-CCAE-4AEA-8F9F-C6A861699C26}";
                     else if (ReqVersion.Substring (0, ReqVersion.LastIndexOf (".")) == "9.5")
                         regPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{9BAFA2D3-5055-4D84-8603-29E3E044E7AC}";
                     // The compared version comes from the product's own installation key, not from
                     // the uninstall key chosen above.
-                    string strIT = GetRegitryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "InstallPath");
-                    string regVal = GetRegitryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "Version");
+                    string strIT = GetRegistryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "InstallPath");
+                    string regVal = GetRegistryValue (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "Version");
                     m_logMessages.Append(string.Format("strIT: {0}, strITVer: {1}", strIT, regVal));
                     // As for the Application Server: the install folder must exist and the version
                     // string have at least seven characters.
@@ -477,10 +477,10 @@ namespace Updates_Install_Utility
                 regPathB = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A65AEAF3-FC63-45E3-9738-1005701CABE0}";
             // Key B is preferred, and key A is read only when B yields nothing. With no listed
             // version both paths stay empty.
-            if (GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, regPathB, "DisplayVersion" ) != "")
-                regVal = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, regPathB, "DisplayVersion" );
-            else if (GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, regPathA, "DisplayVersion" ) != "")
-                regVal = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, regPathA, "DisplayVersion" );
+            if (GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, regPathB, "DisplayVersion" ) != "")
+                regVal = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, regPathB, "DisplayVersion" );
+            else if (GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, regPathA, "DisplayVersion" ) != "")
+                regVal = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, regPathA, "DisplayVersion" );
             if (regVal != "")
             {
                 // A shorter installed string cannot match, and this check also keeps Substring
@@ -505,7 +505,7 @@ namespace Updates_Install_Utility
         {
             // Backup folder under the Windows directory; the update GUID is appended below to
             // detect an earlier install.
-            string TmpTestingLocation = System.Environment.GetEnvironmentVariable ( "windir" ) + @"\$IxvotoUpdates$\";
+            string backupLocation = System.Environment.GetEnvironmentVariable ( "windir" ) + @"\$IxvotoUpdates$\";
             if (File.Exists(System.Windows.Forms.Application.StartupPath + "\\" + @"UpdateInstall.XML"))
             {
                 bool retVal = CheckITWASVersion (System.Windows.Forms.Application.StartupPath + "\\" + @"UpdateInstall.XML");
@@ -521,7 +521,7 @@ namespace Updates_Install_Utility
                         // hold the file.
                         if (!m_HotfixBinaryUsingProcessFound)
                         {
-                            string FolderGUID = TmpTestingLocation + m_UpdateDetail.GUID;
+                            string FolderGUID = backupLocation + m_UpdateDetail.GUID;
                             // A folder named by the GUID under the backup location is taken as
                             // proof that the update is already installed.
                             if (!Directory.Exists ( FolderGUID ))
@@ -540,8 +540,8 @@ namespace Updates_Install_Utility
                                 win.Close ();
                                 win.Dispose ();
                                 win = null;
-                                if (TmpTestingLocation != "")
-                                    m_BackupLocation = TmpTestingLocation;
+                                if (backupLocation != "")
+                                    m_BackupLocation = backupLocation;
                                 else
                                     m_BackupLocation = @"C:\Windows\$IxvotoUpdates$\";
                                 // View Updates stays enabled if the control panel executable
@@ -593,7 +593,7 @@ namespace Updates_Install_Utility
                                 {
                                     // The control panel is started from the same windir-based
                                     // folder in which the check found the update.
-                                    m_BackupLocation = TmpTestingLocation;
+                                    m_BackupLocation = backupLocation;
                                     if (File.Exists ( m_BackupLocation + this.m_ControlPanelFile ))
                                     {
                                         System.Diagnostics.Process controlPanelProc = new System.Diagnostics.Process ();
@@ -875,14 +875,14 @@ namespace Updates_Install_Utility
         /// </summary>
         private void FindActualInstallLocation(string strFile, string strInstallLocation, string strCommandName, ref StringBuilder sb)
         {
-            int subFolderLength = 0;
+            int keywordLength = 0;
             string parentFolder = "";
             string childFolder = "";
-            subFolderLength = strInstallLocation.IndexOf ( @"\" );
-            if (subFolderLength > 0)
+            keywordLength = strInstallLocation.IndexOf ( @"\" );
+            if (keywordLength > 0)
             {
-                parentFolder = strInstallLocation.Substring ( 0, subFolderLength );
-                childFolder = strInstallLocation.Substring ( subFolderLength );
+                parentFolder = strInstallLocation.Substring ( 0, keywordLength );
+                childFolder = strInstallLocation.Substring ( keywordLength );
             }
             else
                 parentFolder = strInstallLocation;
@@ -1001,7 +1001,7 @@ namespace Updates_Install_Utility
                     m_arrCommands.Add ( ObjectCommand );
                     break;
                 case "INTOUCH_INSTALL":
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "InstallPath" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InTouch\Installation", "InstallPath" );
                     // Target is the install path from the registry; a missing value or folder adds
                     // a warning and queues nothing.
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ))
@@ -1013,7 +1013,7 @@ namespace Updates_Install_Utility
                         bFileFound = true;
                     break;
                 case "COMMONFILES_INSTALL":
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA", "CommonPath" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA", "CommonPath" );
                     // A found common folder counts only when bIsInstalled is true; otherwise
                     // nothing is queued and no warning is written.
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ))
@@ -1025,7 +1025,7 @@ namespace Updates_Install_Utility
                         bFileFound = true;
                     break;
                 case "WAS_INSTALL":
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Framework", "RootPath" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Framework", "RootPath" );
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ))
                     {
                         bFileFound = false;
@@ -1035,8 +1035,8 @@ namespace Updates_Install_Utility
                         bFileFound = true;
                     break;
                 case "WIS_3_1_PORTAL":
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\PortalInfo", "PortalRootFolder" );
-                    string strPortalVer = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\", "Version" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\PortalInfo", "PortalRootFolder" );
+                    string strPortalVer = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\", "Version" );
                     // Both the folder and this exact Version string are required.
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ) || strPortalVer != "3.1.000")
                     {
@@ -1053,8 +1053,8 @@ namespace Updates_Install_Utility
                     }
                     break;
                 case "WIS_4SP1_PORTAL":
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\PortalInfo", "PortalRootFolder" );
-                    strPortalVer = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\", "Version" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\PortalInfo", "PortalRootFolder" );
+                    strPortalVer = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\SuiteVoyager\", "Version" );
                     // Same as the previous case, but with a different required Version string.
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ) || strPortalVer != "4.0.100")
                     {
@@ -1069,7 +1069,7 @@ namespace Updates_Install_Utility
                     }
                     break;
                 case "InSQL_INSTALL":
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Historian\Setup", "InstallPath" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Historian\Setup", "InstallPath" );
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ))
                     {
                         bFileFound = false;
@@ -1082,7 +1082,7 @@ namespace Updates_Install_Utility
 					// Marked before any check, so ReadXMLFile applies the LFSECCOMMON rule even
 					// when the file is not found.
 					m_LFSECCommonUpdate = true;
-					strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA", "CommonPath" );
+					strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA", "CommonPath" );
 					strTempFile = Path.Combine(strTempLoc, fileName);
 					// The file must already exist in the common folder; only replacing a file that
 					// is present is handled.
@@ -1122,10 +1122,10 @@ namespace Updates_Install_Utility
                     // Set first, so the Install check in ReadXMLFile applies even when no folder
                     // is found.
                     m_IsThisInBatchUpdate = true;
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InBatch\InBatchServer", "InstallPath" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Galleto\InBatch\InBatchServer", "InstallPath" );
                     // Fallback location taken from the DK_HOME system environment value under
                     // ControlSet001.
-                    string strTempLoc2 = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SYSTEM\ControlSet001\Control\Session Manager\Environment", "DK_HOME" ); 
+                    string strTempLoc2 = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SYSTEM\ControlSet001\Control\Session Manager\Environment", "DK_HOME" ); 
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ))
                     {
                         if (strTempLoc2 == "" || !Directory.Exists ( strTempLoc2 ))
@@ -1159,7 +1159,7 @@ namespace Updates_Install_Utility
                     m_bIABatch8Found = true;
                     break;
                 case "FILEREPOSITORY_GALAXY":
-                    strTempLoc = GetRegitryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Framework", "FileRepository" );
+                    strTempLoc = GetRegistryValue ( Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\ArchestrA\Framework", "FileRepository" );
                     if (strTempLoc == "" || !Directory.Exists ( strTempLoc ))
                     {
                         bFileFound = false;
@@ -1266,7 +1266,7 @@ namespace Updates_Install_Utility
         /// missing or the value is absent. The key is closed after reading, and non-string values
         /// are converted with ToString.
         /// </summary>
-        private string GetRegitryValue(Microsoft.Win32.RegistryKey registryRoot,string registryKey,string registryValue)
+        private string GetRegistryValue(Microsoft.Win32.RegistryKey registryRoot,string registryKey,string registryValue)
         {
             string tempStr = "";
             Microsoft.Win32.RegistryKey tmpKey  = registryRoot.OpenSubKey ( registryKey ); 
