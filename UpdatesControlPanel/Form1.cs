@@ -652,7 +652,7 @@ namespace UpdatesControlPanel
 				XmlAttribute xAttribute = xNode.Attributes[AttributeName];
 
 				if (xAttribute != null)
-					return xAttribute.Value.ToString();
+					return xAttribute.Value;
 
 			}
 			catch(Exception)
@@ -689,7 +689,7 @@ namespace UpdatesControlPanel
 					if (nd.Attributes.Count > 0)
 					{
 						XmlAttribute xDetails = nd.Attributes["GUID"];
-						if (xDetails != null && xDetails.Value.ToString() == GUID)
+						if (xDetails != null && xDetails.Value == GUID)
 						{
 							if (RemoveNode == true)
 							{
@@ -761,7 +761,7 @@ namespace UpdatesControlPanel
 						XmlAttribute xDetails = nd.Attributes["GUID"];
 						if (xDetails != null)
 						{
-							uDetails.GUID	= xDetails.Value.ToString();
+							uDetails.GUID	= xDetails.Value;
 						}
 					}
 
@@ -1022,11 +1022,10 @@ namespace UpdatesControlPanel
 				richTextBox1.SelectionLength = 0;
 
 			}
-			catch(Exception ee)
+			catch(Exception)
 			{
 				// Any exception ends the coloring at that point, and the text keeps whatever
 				// colors were already applied.
-				string blah = ee.Message;
 			}
 		}
 	}

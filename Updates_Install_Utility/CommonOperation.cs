@@ -209,11 +209,10 @@ namespace Updates_Install_Utility
 				// Collapses the selection so no text is left highlighted.
 				richTextBox1.SelectionLength = 0;
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 // Any exception stops coloring silently, leaving lines already processed in their
                 // new colors.
-                string str = ex.Message;
             }
         }
 
@@ -405,10 +404,9 @@ namespace Updates_Install_Utility
 				//deselect all
 				richTextBox1.SelectionLength = 0;
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 // Exceptions are swallowed, leaving any partial coloring in place.
-                string str = ex.Message;
             }
         }
 

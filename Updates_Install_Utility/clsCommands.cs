@@ -470,10 +470,9 @@ namespace Updates_Install_Utility
                     if (GetFilesRecursive(str1, searchPattern, ref str) != "")
                         return str;
             }
-            catch(Exception ex)
+            catch(Exception)
             {
                 // Errors such as access denied silently end the search of this one folder.
-                string sError = ex.Message;
             }
 
             return "";

@@ -664,7 +664,7 @@ namespace Updates_Install_Utility
                     XmlAttribute tmpAttr = node.Attributes["GUID"];
                     if (tmpAttr != null)
                     {
-                        if (tmpAttr.Value.ToString () == GUID)
+                        if (tmpAttr.Value == GUID)
                         {
                             if (RemoveNode)
                                 tmpNode = node;
@@ -716,7 +716,7 @@ namespace Updates_Install_Utility
                     {
                         XmlAttribute tmpAttr = node.Attributes["GUID"];
                         if (tmpAttr != null)
-                            tmpData.GUID = tmpAttr.Value.ToString ();
+                            tmpData.GUID = tmpAttr.Value;
                     }
                     foreach (XmlNode tmpNode in node.ChildNodes)
                     {
@@ -898,7 +898,6 @@ namespace Updates_Install_Utility
         /// </summary>
         string ModuleLoaded(string ModuleName)
         {
-            string found = string.Empty;
             StringBuilder records = new StringBuilder();
 
             // Get all current processes
@@ -943,7 +942,7 @@ namespace Updates_Install_Utility
                                 // file name, taken as plain text.
                                 Match matchObj = Regex.Match( ModPath.ToString().ToLower(), @"\\" + Regex.Escape(searchPath) + "$" );
                                 if( matchObj.Success )
-                                    records.Append ( "Process Name:\t" + process.ProcessName.ToString () + Environment.NewLine );
+                                    records.Append ( "Process Name:\t" + process.ProcessName + Environment.NewLine );
 
                             }
 
@@ -970,8 +969,7 @@ namespace Updates_Install_Utility
 
 
             // The joined lines are shown as-is in the Retry prompt of the LFSECCOMMON case.
-            found = records.ToString();
-            return found;
+            return records.ToString();
         }
 
         // paramter 1 : keyword (INTOUCH_INSTALL)
@@ -987,7 +985,6 @@ namespace Updates_Install_Utility
             // unknown keyword queues nothing and writes no warning.
             string strTempLoc = "";
             bool bFileFound = false;
-            bFileFound = false;
             switch (strKeyWord)
             {
                 // Queued with type COMMAND and no target folder; the file is taken from the
