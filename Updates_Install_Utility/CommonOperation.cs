@@ -415,21 +415,21 @@ namespace Updates_Install_Utility
         /// </summary>
         /// <param name="objUpdate"></param>
         /// <returns></returns>
-        public static bool AddEntryInUpdateList(ref UpdateDetails objUpdate, string m_BackupLocation)
+        public static bool AddEntryInUpdateList(ref UpdateDetails objUpdate, string backupLocation)
         {
             //update list filename
-            string sUpdateListFilename = m_BackupLocation + @"\UpdateList.xml";
+            string sUpdateListFilename = backupLocation + @"\UpdateList.xml";
 
             //Check to see if directory exists and then initialize new document 
             //only if it does not exist
             if(!File.Exists(sUpdateListFilename))
             {
                 //just make sure folder exists
-                if(!Directory.Exists(m_BackupLocation))
+                if(!Directory.Exists(backupLocation))
                 {
                     // Folder creation is attempted before the writer opens the file; its result is
                     // not checked.
-                    mkDirs(m_BackupLocation);
+                    mkDirs(backupLocation);
                 }
 
 
@@ -458,13 +458,13 @@ namespace Updates_Install_Utility
             // Child order is Name, Product, Version, InstallDate, filled from the matching
             // UpdateDetails properties.
             XmlElement objUpdateName		= XMLDoc.CreateElement("Name");
-            XmlElement objUpdateType		= XMLDoc.CreateElement("Product");
+            XmlElement objUpdateProduct		= XMLDoc.CreateElement("Product");
             XmlElement objUpdateVersion		= XMLDoc.CreateElement("Version");
             
 			XmlElement objUpdateInstallDate = XMLDoc.CreateElement("InstallDate");
 
             objNode.AppendChild(objUpdateName);
-            objNode.AppendChild(objUpdateType);
+            objNode.AppendChild(objUpdateProduct);
             objNode.AppendChild(objUpdateVersion);
          
             objNode.AppendChild(objUpdateInstallDate);
@@ -472,12 +472,12 @@ namespace Updates_Install_Utility
             // Text nodes are escaped by XmlDocument on save, so special characters in the values
             // stay well-formed.
             XmlText objUpdateTextName			= XMLDoc.CreateTextNode(objUpdate.Name);
-            XmlText objUpdateTextType			= XMLDoc.CreateTextNode(objUpdate.Product);
+            XmlText objUpdateTextProduct			= XMLDoc.CreateTextNode(objUpdate.Product);
             XmlText objUpdateTextVersion		= XMLDoc.CreateTextNode(objUpdate.Version);
             XmlText objUpdateTextInstallDate	= XMLDoc.CreateTextNode(objUpdate.InstallDate);
 
             objUpdateName.AppendChild(objUpdateTextName);
-            objUpdateType.AppendChild(objUpdateTextType);
+            objUpdateProduct.AppendChild(objUpdateTextProduct);
             objUpdateVersion.AppendChild(objUpdateTextVersion);
             
 			objUpdateInstallDate.AppendChild(objUpdateTextInstallDate);
@@ -494,9 +494,9 @@ namespace Updates_Install_Utility
         /// <summary>
         /// This method will copy control panel exe to the update folders
         /// </summary>
-        /// <param name="m_BackupLocation"></param>
+        /// <param name="backupLocation"></param>
         /// <returns></returns>
-        public static bool CopyControlPanelExe(string m_BackupLocation)
+        public static bool CopyControlPanelExe(string backupLocation)
         {
             //make sure control panel is in the update list 
             string sFileName = "\\Updates Control Panel.exe";
@@ -506,12 +506,12 @@ namespace Updates_Install_Utility
             bool bCopy = false;
                 
             // sFileName starts with a backslash, so it is joined straight onto the folder.
-            if(File.Exists(m_BackupLocation + sFileName))
+            if(File.Exists(backupLocation + sFileName))
             {
                 bCopied = true;                    
                 if(File.Exists(Application.StartupPath + sFileName))
                 {
-                    FileInfo fileInfo1 = new FileInfo(m_BackupLocation + sFileName);
+                    FileInfo fileInfo1 = new FileInfo(backupLocation + sFileName);
                     FileInfo fileInfo2 = new FileInfo(Application.StartupPath + sFileName);
 
                     //overwrite only newer files
@@ -519,7 +519,7 @@ namespace Updates_Install_Utility
                         bCopy = true;
 
                 }
-            }//if(File.Exists(m_BackupLocation + sFileName))
+            }//if(File.Exists(backupLocation + sFileName))
             else if(File.Exists(Application.StartupPath + sFileName))
             {
                 // Absent from the backup root but present next to this program, so it is copied
@@ -530,13 +530,13 @@ namespace Updates_Install_Utility
             if(bCopy)
             {
                 //just make sure folder exists
-                if(!Directory.Exists(m_BackupLocation))
+                if(!Directory.Exists(backupLocation))
                 {
-                    mkDirs(m_BackupLocation);
+                    mkDirs(backupLocation);
                 }
 
                 //copy control panel executable
-                File.Copy(Application.StartupPath + sFileName, m_BackupLocation + sFileName, true);
+                File.Copy(Application.StartupPath + sFileName, backupLocation + sFileName, true);
                 bCopied = true;
             }
             
